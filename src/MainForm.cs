@@ -251,7 +251,11 @@ namespace EDIAgente
             }
             
             ExtrairDadosAuthKey(authPath);
-            
+            await InicializarAposValidacao();
+        }
+
+        private async Task InicializarAposValidacao()
+        {
             var configPath = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "ediclient_multisistema.config");
             sistemaManager = new SistemaManager(configPath);
             sistemaManager.CodigoCxa = codigoCxa;
@@ -306,6 +310,7 @@ namespace EDIAgente
             
             CheckForUpdates();
             await CarregarPermissoesEdiWeb();
+            IniciarPolling();
             IniciarBroadcastTimer();
             
             if (mostrarLembrete)
@@ -1088,7 +1093,7 @@ namespace EDIAgente
             menuConfig.DropDownItems.Add("Diretórios", null, (s, ev) => 
             {
                 Log("Diretórios configurados:");
-                Log($"  EDI: {ediDir}");
+                Log($"  EDI: {sistemaManager.EdiDir}");
             });
             
             ToolStripMenuItem menuEdiWebIntegracao = new ToolStripMenuItem("EDIWeb");
@@ -2279,13 +2284,13 @@ namespace EDIAgente
 
         private void ExecuteJavaCommand(string args, Dictionary<string, List<string>> existingRetornoFilesBefore)
         {
-            string jarPath = Path.Combine(ediDir, "ediclientws.jar");
+            string jarPath = Path.Combine(sistemaManager.EdiDir, "ediclientws.jar");
             
             var processInfo = new ProcessStartInfo
             {
-                FileName = javaPath,
+                FileName = sistemaManager.JavaPath,
                 Arguments = $"-jar \"{jarPath}\" {args}",
-                WorkingDirectory = ediDir,
+                WorkingDirectory = sistemaManager.EdiDir,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,
