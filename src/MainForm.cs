@@ -2435,6 +2435,7 @@ namespace EDIAgente
                                             novoCaminho = Path.Combine(destino.RetornoDir, $"{nomeBase}_{timestamp}{extensao}");
                                         }
                                         File.Move(currentFile, novoCaminho);
+                                        if (existingRetornoFilesBefore.TryGetValue(destino.Sistema.Nome, out var jaRecebidos)) jaRecebidos.Add(novoCaminho);
                                         newReceivedFiles.Add(novoCaminho);
                                         receivedFilesCount++;
                                         

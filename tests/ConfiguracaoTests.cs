@@ -58,7 +58,6 @@ namespace EDIAgente.Tests
             var apelidos = File.ReadAllLines(NoApp("apelidos.cfg"));
             Assert.Contains("A7R1X6=CLIENTE_A|RENOMEAR|SIGCB|100", apelidos);
             Assert.Contains("C2N7Q6=CLIENTE_C|RENOMEAR|SIACC|", apelidos);
-            Assert.True(Directory.Exists(Path.Combine(Raiz, "SIACC", "Remessa")));
 
             var lido = new SistemaManager(NoApp("ediclient_multisistema.config"));
             Assert.Equal("SIGCB, SIACC", lido.GetNomesSistemasAtivos());

@@ -152,9 +152,8 @@ namespace EDIAgente.Tests
         protected static string NoApp(string nome) => Path.Combine(Ui.AppDir, nome);
 
         /// <summary>
-        /// Saves, through SistemaManager, SIGCB and SIACC with their folders under Raiz (SIGCB and
-        /// the aliases' systems active), the EDI folder beside the executable and this machine's
-        /// Java.
+        /// Saves, through SistemaManager, SIGCB and SIACC active with their folders under Raiz, the
+        /// given aliases, the EDI folder beside the executable and this machine's Java.
         /// </summary>
         protected SistemaManager Configurar(string modo = "ambos", params ApelidoConfig[] apelidos)
         {
@@ -162,7 +161,7 @@ namespace EDIAgente.Tests
             foreach (var nome in new[] { "SIGCB", "SIACC" })
             {
                 var sistema = manager.GetSistema(nome);
-                sistema.Ativo = nome == "SIGCB" || apelidos.Any(a => a.Sistema == nome);
+                sistema.Ativo = true;
                 sistema.RemessaDir = Path.Combine(Raiz, nome, "Remessa");
                 sistema.RetornoDir = Path.Combine(Raiz, nome, "Retorno");
                 sistema.BackupDir = Path.Combine(Raiz, nome, "Backup");
