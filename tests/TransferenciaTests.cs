@@ -98,6 +98,25 @@ namespace EDIAgente.Tests
         }
 
         [Fact]
+        public void Job5_ArquivoDuplicadoNoServidorApareceComoErro()
+        {
+            var manager = ComCliente();
+            manager.FormatoRenomeacaoRemessa = "{{ORIGINAL}}.REM";
+            manager.SaveConfig();
+            Directory.CreateDirectory(Path.Combine(Servidor, "inbox"));
+            File.WriteAllText(Path.Combine(Servidor, "inbox", "a.REM"), "antigo");
+            File.WriteAllText(Path.Combine(manager.GetSistema("SIGCB").RemessaDir, "a.rem"), "novo");
+
+            string log = null;
+            Ui.Run(async u => log = await Transferir(await Ui.Iniciar(), "BtnUpload_Click"));
+
+            Assert.Contains("✗ Arquivo duplicado: 1", log);
+            Assert.Contains("COM ERROS (código: 1)", log);
+            Assert.Contains("Nenhum arquivo foi confirmado como enviado", log);
+            Assert.Equal("novo", File.ReadAllText(Path.Combine(manager.GetSistema("SIGCB").RemessaDir, "a.REM")));
+        }
+
+        [Fact]
         public void Job5_PastaDeRemessaAusenteERecusada()
         {
             var manager = ComCliente();
@@ -107,18 +126,23 @@ namespace EDIAgente.Tests
         }
 
         [Fact]
-        public void Job17_DiretoriosMostraPastaEdiConfigurada()
+        public void Job17_MenusMostramPastaEdiSuporteESobre()
         {
             var manager = Configurar();
             string log = null;
-            Ui.Run(async u =>
+            var ui = Ui.Run(async u =>
             {
                 var main = await Ui.Iniciar();
-                var menu = Ui.Campo<MenuStrip>(main, "menuStrip").Items.Cast<ToolStripMenuItem>().First(i => i.Text == "Configurações");
-                menu.DropDownItems.Cast<ToolStripItem>().First(i => i.Text == "Diretórios").PerformClick();
+                Action<string, string> clicar = (menu, item) => Ui.Campo<MenuStrip>(main, "menuStrip").Items.Cast<ToolStripMenuItem>()
+                    .First(i => i.Text == menu).DropDownItems.Cast<ToolStripItem>().First(i => i.Text == item).PerformClick();
+                clicar("Configurações", "Diretórios");
+                clicar("Sobre", "Suporte");
+                clicar("Sobre", "Sobre o EDI");
                 log = Ui.Log(main);
             });
             Assert.Contains("EDI: " + manager.EdiDir, log);
+            Assert.Contains("Contato: suporte@ediweb.example", log);
+            Assert.StartsWith("@EDIE Agente v2.14.0\nCliente: cxa_12345", ui.Mensagens.Single());
         }
 
         [Fact]
