@@ -148,12 +148,8 @@ namespace EDIAgente.Tests
         [Fact]
         public void Job12_EnviarDoSiaccSincronizaARemessa()
         {
-            var manager = Configurar();
+            var manager = ComCliente();
             Cliente(true, outbound: true);
-            string servidor = Path.Combine(Raiz, "servidor");
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ediclientws.jar"), Path.Combine(manager.EdiDir, "ediclientws.jar"));
-            File.WriteAllText(Path.Combine(manager.EdiDir, "ediclient-standin.properties"),
-                $"servidor={servidor}\nenvio={manager.GetSistema("SIACC").RemessaDir}\nrecebimento={manager.GetSistema("SIACC").RetornoDir}\n");
             File.WriteAllText(Path.Combine(manager.GetSistema("SIACC").RemessaDir, "c.rem"), "remessa");
 
             Ui.Run(async u =>
@@ -163,7 +159,7 @@ namespace EDIAgente.Tests
                 await Ui.Ate(() => Ui.Log(main).Contains("(código:"), 60);
                 Assert.Contains("1 arquivo(s) sincronizado(s) com EDIWeb", Ui.Log(main));
             });
-            string enviado = Directory.GetFiles(Path.Combine(servidor, "inbox")).Single();
+            string enviado = Directory.GetFiles(Path.Combine(Servidor, "inbox")).Single();
             Assert.Equal("remessa", File.ReadAllText(Path.Combine(Dados, "uploads", cxa, "outbound", "SIACC", Path.GetFileName(enviado))));
         }
 

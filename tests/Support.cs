@@ -151,6 +151,23 @@ namespace EDIAgente.Tests
 
         protected static string NoApp(string nome) => Path.Combine(Ui.AppDir, nome);
 
+        protected string Servidor => Path.Combine(Raiz, "servidor");
+
+        /// <summary>
+        /// Lays the EDI client stand-in out in the EDI folder, sending from each active system's
+        /// Remessa folder and receiving into SIGCB's Retorno folder.
+        /// </summary>
+        protected SistemaManager ComCliente(params ApelidoConfig[] apelidos)
+        {
+            var manager = Configurar("ambos", apelidos);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ediclientws.jar"), Path.Combine(manager.EdiDir, "ediclientws.jar"));
+            File.WriteAllText(Path.Combine(manager.EdiDir, "ediclient-standin.properties"),
+                $"servidor={Servidor}\nenvio={string.Join("|", manager.GetSistemasAtivos().Select(s => s.RemessaDir))}\n" +
+                $"recebimento={manager.GetSistema("SIGCB").RetornoDir}\n");
+            Directory.CreateDirectory(Path.Combine(Servidor, "outbox"));
+            return manager;
+        }
+
         /// <summary>
         /// Saves, through SistemaManager, SIGCB and SIACC active with their folders under Raiz, the
         /// given aliases, the EDI folder beside the executable and this machine's Java.

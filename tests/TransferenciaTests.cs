@@ -13,26 +13,10 @@ namespace EDIAgente.Tests
 {
     public class TransferenciaTests : AppDirTest
     {
-        private string Servidor => Path.Combine(Raiz, "servidor");
         private string Hub(string pasta) => Path.Combine(Raiz, "hub", pasta);
 
         private ApelidoConfig ApelidoHub() =>
             new ApelidoConfig("A7R1X6", "PARCEIRO", AcaoApelido.Renomear, Hub("rem"), Hub("ret"), Hub("bkp")) { Sistema = "SIGCB", Codigo = "100" };
-
-        /// <summary>
-        /// Lays the EDI client stand-in out in the EDI folder, sending from each active system's
-        /// Remessa folder and receiving into SIGCB's Retorno folder.
-        /// </summary>
-        private SistemaManager ComCliente(params ApelidoConfig[] apelidos)
-        {
-            var manager = Configurar("ambos", apelidos);
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ediclientws.jar"), Path.Combine(manager.EdiDir, "ediclientws.jar"));
-            File.WriteAllText(Path.Combine(manager.EdiDir, "ediclient-standin.properties"),
-                $"servidor={Servidor}\nenvio={string.Join("|", manager.GetSistemasAtivos().Select(s => s.RemessaDir))}\n" +
-                $"recebimento={manager.GetSistema("SIGCB").RetornoDir}\n");
-            Directory.CreateDirectory(Path.Combine(Servidor, "outbox"));
-            return manager;
-        }
 
         private static async Task<string> Transferir(MainForm main, string botao)
         {
