@@ -244,7 +244,7 @@ namespace EDIAgente
                     MessageBoxButtons.OK, 
                     MessageBoxIcon.Error);
                 
-                RegistrarTentativaInvalida(authPath);
+                await RegistrarTentativaInvalida(authPath);
                 
                 Application.Exit();
                 return;
@@ -3072,7 +3072,7 @@ namespace EDIAgente
         
         #region Segurança
         
-        private void RegistrarTentativaInvalida(string authPath)
+        private async Task RegistrarTentativaInvalida(string authPath)
         {
             try
             {
@@ -3084,7 +3084,7 @@ namespace EDIAgente
                 string logPath = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), ".security_log");
                 File.AppendAllText(logPath, logContent);
                 
-                EnviarLogTentativaAsync(logContent);
+                await EnviarLogTentativaAsync(logContent);
             }
             catch { }
         }

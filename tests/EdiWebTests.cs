@@ -38,13 +38,20 @@ namespace EDIAgente.Tests
         public void Job1_TentativaInvalidaGravaSecurityLogEEnviaRelatorio()
         {
             var antes = Directory.Exists(Path.Combine(Dados, "install-logs")) ? Directory.GetFiles(Path.Combine(Dados, "install-logs")) : new string[0];
+            bool? enviadoAoSair = null;
             var ui = Ui.Run(async u =>
             {
                 var main = new MainForm();
-                Ui.Chamar(main, "MainForm_Load", main, EventArgs.Empty);
-                await Ui.Ate(() => Directory.Exists(Path.Combine(Dados, "install-logs")) &&
-                    Directory.GetFiles(Path.Combine(Dados, "install-logs")).Except(antes).Any());
+                main.FormClosing += (s, e) =>
+                {
+                    if (e.CloseReason == CloseReason.ApplicationExitCall)
+                        enviadoAoSair = Directory.Exists(Path.Combine(Dados, "install-logs")) &&
+                            Directory.GetFiles(Path.Combine(Dados, "install-logs")).Except(antes).Any();
+                };
+                main.Show();
+                await Ui.Ate(() => enviadoAoSair != null);
             });
+            Assert.True(enviadoAoSair, "o relatório não chegou ao servidor antes de o programa sair");
             Assert.StartsWith("Instalação inválida detectada.", ui.Mensagens.Single());
             Assert.Contains("AUTH_INVALID", ui.Mensagens.Single());
             Assert.Contains("TENTATIVA DE EXECUÇÃO BLOQUEADA", File.ReadAllText(NoApp(".security_log")));
