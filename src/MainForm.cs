@@ -2182,6 +2182,7 @@ namespace EDIAgente
                 
                 foreach (var filePath in arquivos)
                 {
+                    if (arquivosParaEnviar.Contains(filePath)) continue;
                     string extPath = Path.GetExtension(filePath).ToLower();
                     if (validExtensions.Contains(extPath))
                     {

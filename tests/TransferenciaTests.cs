@@ -30,8 +30,8 @@ namespace EDIAgente.Tests
         [Fact]
         public void Job5_EnviarRenomeiaEnviaEMoveOriginalHubParaBackup()
         {
-            var manager = ComCliente(ApelidoHub());
-            File.WriteAllText(Path.Combine(manager.GetSistema("SIACC").RemessaDir, "a.rem"), "A");
+            var manager = ComCliente(ApelidoHub(), new ApelidoConfig("LOJA1", "LOJA", AcaoApelido.Renomear) { Sistema = "SIGCB" });
+            File.WriteAllText(Path.Combine(manager.GetSistema("SIGCB").RemessaDir, "a.rem"), "A");
             Directory.CreateDirectory(Hub("rem"));
             File.WriteAllText(Path.Combine(Hub("rem"), "b.rem"), "B");
 
@@ -40,8 +40,8 @@ namespace EDIAgente.Tests
 
             var enviados = Nomes(Path.Combine(Servidor, "inbox"));
             Assert.Equal(2, enviados.Length);
-            Assert.Matches(@"^ACC\.\.12345\.\d{18}\.REM$", enviados[0]);
-            Assert.Matches(@"^GCB\.A7R1X6\.00100\.\d{18}\.REM$", enviados[1]);
+            Assert.Matches(@"^GCB\.A7R1X6\.00100\.\d{18}\.REM$", enviados[0]);
+            Assert.Matches(@"^GCB\.LOJA1\.12345\.\d{18}\.REM$", enviados[1]);
             Assert.Empty(Directory.GetFiles(Hub("rem")));
             Assert.Equal("B", File.ReadAllText(Path.Combine(Hub("bkp"), "b.rem")));
             Assert.Contains("RESULTADO DA TRANSFERÊNCIA", log);
