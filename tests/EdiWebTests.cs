@@ -161,10 +161,7 @@ namespace EDIAgente.Tests
 
             Ui.Run(async u =>
             {
-                var main = await Ui.Iniciar(cxa);
-                Ui.Clicar(main, "BtnUpload_Click");
-                await Ui.Ate(() => Ui.Log(main).Contains("(código:"), 60);
-                Assert.Contains("1 arquivo(s) sincronizado(s) com EDIWeb", Ui.Log(main));
+                Assert.Contains("1 arquivo(s) sincronizado(s) com EDIWeb", await Ui.Transferir(await Ui.Iniciar(cxa), "BtnUpload_Click"));
             });
             string enviado = Directory.GetFiles(Path.Combine(Servidor, "inbox")).Single();
             Assert.Equal("remessa", File.ReadAllText(Path.Combine(Dados, "uploads", cxa, "outbound", "SIACC", Path.GetFileName(enviado))));

@@ -127,6 +127,16 @@ namespace EDIAgente.Tests
         public static string Log(MainForm form) => Campo<RichTextBox>(form, "logTextBox").Text;
 
         public static void Clicar(MainForm form, string metodo) => Chamar(form, metodo, form, EventArgs.Empty);
+
+        /// <summary>
+        /// Clicks a transfer button and waits for the EDI client's exit code in the log.
+        /// </summary>
+        public static async Task<string> Transferir(MainForm form, string botao)
+        {
+            Clicar(form, botao);
+            await Ate(() => Log(form).Contains("(código:"), 60);
+            return Log(form);
+        }
     }
 
     /// <summary>

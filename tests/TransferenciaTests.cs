@@ -18,13 +18,6 @@ namespace EDIAgente.Tests
         private ApelidoConfig ApelidoHub() =>
             new ApelidoConfig("A7R1X6", "PARCEIRO", AcaoApelido.Renomear, Hub("rem"), Hub("ret"), Hub("bkp")) { Sistema = "SIGCB", Codigo = "100" };
 
-        private static async Task<string> Transferir(MainForm main, string botao)
-        {
-            Ui.Clicar(main, botao);
-            await Ui.Ate(() => Ui.Log(main).Contains("(código:"), 60);
-            return Ui.Log(main);
-        }
-
         private static string[] Nomes(string pasta) => Directory.GetFiles(pasta).Select(Path.GetFileName).OrderBy(n => n).ToArray();
 
         [Fact]
@@ -36,7 +29,7 @@ namespace EDIAgente.Tests
             File.WriteAllText(Path.Combine(Hub("rem"), "b.rem"), "B");
 
             string log = null;
-            Ui.Run(async u => log = await Transferir(await Ui.Iniciar("12345"), "BtnUpload_Click"));
+            Ui.Run(async u => log = await Ui.Transferir(await Ui.Iniciar("12345"), "BtnUpload_Click"));
 
             var enviados = Nomes(Path.Combine(Servidor, "inbox"));
             Assert.Equal(2, enviados.Length);
@@ -58,7 +51,7 @@ namespace EDIAgente.Tests
             File.WriteAllText(NoApp("clientes_apelidos.config"), "Z9Z9Z9=LOJA|RENOMEAR\n");
 
             string log = null;
-            Ui.Run(async u => log = await Transferir(await Ui.Iniciar(), "BtnDownload_Click"));
+            Ui.Run(async u => log = await Ui.Transferir(await Ui.Iniciar(), "BtnDownload_Click"));
 
             Assert.Equal(new[] { "GCB.A7R1X6.001.RET" }, Nomes(Hub("ret")));
             Assert.Equal(new[] { "ACC.X1.002.RET" }, Nomes(manager.GetSistema("SIACC").RetornoDir));
@@ -74,7 +67,7 @@ namespace EDIAgente.Tests
             File.WriteAllText(Path.Combine(Servidor, "outbox", "GCB.X.1.RET"), "R");
 
             string log = null;
-            Ui.Run(async u => log = await Transferir(await Ui.Iniciar(), "BtnAll_Click"));
+            Ui.Run(async u => log = await Ui.Transferir(await Ui.Iniciar(), "BtnAll_Click"));
 
             Assert.Contains("Nenhum arquivo para enviar, executando apenas recebimento", log);
             Assert.Equal(new[] { "GCB.X.1.RET" }, Nomes(manager.GetSistema("SIGCB").RetornoDir));
@@ -92,7 +85,7 @@ namespace EDIAgente.Tests
             File.WriteAllText(Path.Combine(manager.GetSistema("SIGCB").RemessaDir, "a.rem"), "novo");
 
             string log = null;
-            Ui.Run(async u => log = await Transferir(await Ui.Iniciar(), "BtnUpload_Click"));
+            Ui.Run(async u => log = await Ui.Transferir(await Ui.Iniciar(), "BtnUpload_Click"));
 
             Assert.Contains("✗ Arquivo duplicado: 1", log);
             Assert.Contains("COM ERROS (código: 1)", log);
