@@ -3027,6 +3027,10 @@ namespace EDIAgente
                 
                 AppendLog($"⬇ Baixando versão {newVersion}...\r\n", Color.Blue);
                 
+                // The executable is taken only from the update server that gave the manifest.
+                if (new Uri(downloadUrl).GetLeftPart(UriPartial.Authority) != new Uri(UPDATE_URL).GetLeftPart(UriPartial.Authority))
+                    throw new Exception("Endereço de download fora do servidor de atualização: " + downloadUrl);
+                
                 using (WebClient client = new WebClient())
                 {
                     await client.DownloadFileTaskAsync(downloadUrl, newExePath);
