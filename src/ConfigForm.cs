@@ -235,19 +235,21 @@ namespace EDIAgente
             openFileDialog = new OpenFileDialog();
             openFileDialog.Filter = "Java Executable|java.exe|All Files|*.*";
 
-            cmbSistema.SelectedIndexChanged += new EventHandler(CmbSistema_SelectedIndexChanged);
-            
+            // The saved system is selected before the handler is attached, and its default folders
+            // fill the boxes only when no remessa or retorno folder was passed in.
             if (!string.IsNullOrEmpty(SistemaSelecionado))
             {
                 cmbSistema.Text = SistemaSelecionado;
-                PreencherCaminhosPorSistema(SistemaSelecionado);
+                if (string.IsNullOrEmpty(RemessaDir) && string.IsNullOrEmpty(RetornoDir))
+                    PreencherCaminhosPorSistema(SistemaSelecionado);
             }
+            
+            cmbSistema.SelectedIndexChanged += new EventHandler(CmbSistema_SelectedIndexChanged);
         }
 
         /// <summary>
-        /// Fires when the user picks a system, and can also fire during setup when cmbSistema.Text
-        /// matches a list item. Each pick overwrites the remessa, backup and retorno boxes,
-        /// discarding edits made by hand.
+        /// Fires when the user picks a system. Each pick overwrites the remessa, backup and retorno
+        /// boxes, discarding edits made by hand.
         /// </summary>
         private void CmbSistema_SelectedIndexChanged(object sender, EventArgs e)
         {

@@ -87,6 +87,20 @@ namespace EDIAgente.Tests
         }
 
         [Fact]
+        public void Job3_ConfigFormMantemAsPastasRecebidas()
+        {
+            string rem = Path.Combine(Raiz, "rem"), ret = Path.Combine(Raiz, "ret");
+            Ui.Run(async u =>
+            {
+                var form = new ConfigForm(rem, ret, Raiz, "/usr/bin/java", "SIGCB", "rem");
+                Assert.Equal((rem, ret), (Ui.Campo<TextBox>(form, "txtRemessaDir").Text, Ui.Campo<TextBox>(form, "txtRetornoDir").Text));
+                form = new ConfigForm(null, null, Raiz, "/usr/bin/java", "SIGCB", "rem");
+                Assert.Equal(Path.Combine("C:\\Caixa", "Cobranca", "Remessa"), Ui.Campo<TextBox>(form, "txtRemessaDir").Text);
+                await System.Threading.Tasks.Task.Delay(1);
+            });
+        }
+
+        [Fact]
         public void Job4_PastasHubDoApelidoChegamAoApelidosCfg()
         {
             string rem = Path.Combine(Raiz, "hub", "rem"), ret = Path.Combine(Raiz, "hub", "ret"), bkp = Path.Combine(Raiz, "hub", "bkp");
