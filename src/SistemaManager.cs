@@ -875,9 +875,8 @@ namespace EDIAgente
         /// </summary>
         private string RenomearArquivoRemessa(string nomeOriginal, string codigoApelido, SistemaConfig sistema)
         {
-            // An empty or null format turns renaming off at this level, so the file keeps its
-            // original name.
-            if (string.IsNullOrEmpty(FormatoRenomeacaoRemessa))
+            // Renaming switched off, or an empty or null format, leaves the file its original name.
+            if (!RenomearRemessaHabilitado || string.IsNullOrEmpty(FormatoRenomeacaoRemessa))
                 return nomeOriginal;
 
             string resultado = FormatoRenomeacaoRemessa;

@@ -147,6 +147,9 @@ namespace EDIAgente.Tests
             var semApelido = manager.PrepararArquivoRemessa(arquivo, manager.GetSistema("SIACC").GetDiretoriosRemessaMonitorados()[0]);
             Assert.StartsWith("ACC||00042|", semApelido.NomeRenomeado);
 
+            manager.RenomearRemessaHabilitado = false;
+            Assert.Equal("lote 1.txt", manager.PrepararArquivoRemessa(arquivo, dirs[0]).NomeRenomeado);
+            manager.RenomearRemessaHabilitado = true;
             manager.FormatoRenomeacaoRemessa = "";
             Assert.Equal("lote 1.txt", manager.PrepararArquivoRemessa(arquivo, dirs[0]).NomeRenomeado);
         }
