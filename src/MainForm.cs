@@ -2258,8 +2258,12 @@ namespace EDIAgente
                 if (syncOutbound && ediwebEnabled && sistema.Nome.Equals("SIACC", StringComparison.OrdinalIgnoreCase))
                 {
                     AppendLog($"   ☁ Sincronizando {arquivosParaEnviar.Count} arquivo(s) com EDIWeb...\r\n", Color.Gray);
-                    var task = UploadArquivosEdiWebAsync(arquivosParaEnviar, "outbound", sistema.Nome);
-                    pendingUploads.Add(task);
+                    // One task a file, so each file is read now, before the EDI client removes it.
+                    foreach (var arquivo in arquivosParaEnviar)
+                    {
+                        var task = UploadArquivosEdiWebAsync(new List<string> { arquivo }, "outbound", sistema.Nome);
+                        pendingUploads.Add(task);
+                    }
                 }
             }
             else
