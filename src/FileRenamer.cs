@@ -45,8 +45,9 @@ namespace EDIAgente
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                System.Diagnostics.Debug.WriteLine($"Erro ao carregar apelidos de {configFilePath}: {ex.Message}");
             }
         }
 
@@ -351,9 +352,9 @@ namespace EDIAgente
 
             if (File.Exists(newPath))
             {
-                // The extension passed here comes from the original path; it stays correct because
-                // only a middle part was replaced, unless the alias was the last part.
-                newPath = GetUniqueFilePath(directory, newFileName, extension);
+                // The extension is taken from the new name, which keeps the friendly name even
+                // when the alias was the last part.
+                newPath = GetUniqueFilePath(directory, newFileName, Path.GetExtension(newFileName));
                 newFileName = Path.GetFileName(newPath);
             }
 
@@ -425,7 +426,7 @@ namespace EDIAgente
 
             if (File.Exists(newPath))
             {
-                newPath = GetUniqueFilePath(pastaCaminho, newFileName, extension);
+                newPath = GetUniqueFilePath(pastaCaminho, newFileName, Path.GetExtension(newFileName));
                 newFileName = Path.GetFileName(newPath);
             }
 

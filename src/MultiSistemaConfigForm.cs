@@ -39,6 +39,7 @@ namespace EDIAgente
         private OpenFileDialog fileDialog;
 
         private SistemaManager sistemaManager;
+        private Font fonteHub;
 
         /// <summary>
         /// The aliases are loaded into the manager before the controls exist. LoadData then fills
@@ -621,8 +622,8 @@ namespace EDIAgente
                 if (valor.Contains("HUB"))
                 {
                     e.CellStyle.ForeColor = Color.FromArgb(40, 167, 69);
-                    // A new Font is created on every formatting pass for a HUB cell.
-                    e.CellStyle.Font = new Font(dgvApelidos.Font, FontStyle.Bold);
+                    // One bold Font is made for the grid and reused on every formatting pass.
+                    e.CellStyle.Font = fonteHub ?? (fonteHub = new Font(dgvApelidos.Font, FontStyle.Bold));
                 }
             }
         }
