@@ -496,6 +496,7 @@ namespace EDIAgente
             if (existente != null)
             {
                 this.Controls.Remove(existente);
+                existente.Dispose();
             }
             
             System.Drawing.Color bgColor, fgColor;
@@ -585,7 +586,8 @@ namespace EDIAgente
                 {
                     timer.Stop();
                     timer.Dispose();
-                    MostrarLembrete();
+                    // Only this alert gives way to the reminder; a newer one stays.
+                    if (this.Controls.Contains(alertaPanel)) MostrarLembrete();
                 };
                 timer.Start();
             }
@@ -2331,6 +2333,8 @@ namespace EDIAgente
 
         private void Proc_Exited(object senderObj, EventArgs eObj, Dictionary<string, List<string>> existingRetornoFilesBefore)
         {
+            // Waits for the redirected output to be fully read before the summary is made.
+            ((Process)senderObj).WaitForExit();
             if (currentCommand.Contains("download") || currentCommand.Contains("all"))
             {
                 try
@@ -2619,6 +2623,7 @@ namespace EDIAgente
                 progress.Visible = false;
             }
             isExecuting = false;
+            currentJavaProcess?.Dispose();
             currentJavaProcess = null;
             EnableToolbar();
             
@@ -2782,7 +2787,7 @@ namespace EDIAgente
                     {
                         MostrarMensagemConectado();
                     }
-                    else if (sentFilesCount > 0)
+                    else
                     {
                         sentFilesCount++;
                         AppendLog($"   ✓ OK - Arquivo #{sentFilesCount} processado para envio\r\n", Color.Green);
