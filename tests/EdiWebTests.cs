@@ -214,19 +214,20 @@ namespace EDIAgente.Tests
                 await Task.Delay(2000);
                 Assert.Null(Ui.Campo<Button>(main, "btnUpdate").Tag);
 
-                NoServidor("updates/version.json", "{\"version\": \"9.0.0\", \"url\": \"https://ediweb.example/edi-updates/EDIAgente-9.0.0.exe\", \"changelog\": \"Correções\"}");
-                main = await Ui.Iniciar(cxa);
-                await Ui.Ate(() => Ui.Campo<Button>(main, "btnUpdate").Tag != null);
-                Ui.Clicar(main, "BtnUpdate_Click");
+                Func<string, Task> oferecerEAceitar = async host =>
+                {
+                    NoServidor("updates/version.json", $"{{\"version\": \"9.0.0\", \"url\": \"https://{host}/edi-updates/EDIAgente-9.0.0.exe\", \"changelog\": \"Correções\"}}");
+                    var atual = await Ui.Iniciar(cxa);
+                    await Ui.Ate(() => Ui.Campo<Button>(atual, "btnUpdate").Tag != null);
+                    Assert.Contains("Nova versão 9.0.0 disponível!", Ui.Log(atual));
+                    Ui.Clicar(atual, "BtnUpdate_Click");
+                };
+
+                await oferecerEAceitar("ediweb.example");
                 await Ui.Ate(() => u.Mensagens.Any(m => m.StartsWith("Erro: Endereço de download fora do servidor de atualização")));
                 Assert.False(File.Exists(NoApp("EDIAgente_new.exe")));
 
-                NoServidor("updates/version.json", "{\"version\": \"9.0.0\", \"url\": \"https://updates.example/edi-updates/EDIAgente-9.0.0.exe\", \"changelog\": \"Correções\"}");
-                main = await Ui.Iniciar(cxa);
-                var botao = Ui.Campo<Button>(main, "btnUpdate");
-                await Ui.Ate(() => botao.Tag != null);
-                Assert.Contains("Nova versão 9.0.0 disponível!", Ui.Log(main));
-                Ui.Clicar(main, "BtnUpdate_Click");
+                await oferecerEAceitar("updates.example");
                 await Ui.Ate(() => u.Mensagens.Count(m => m.StartsWith("Erro:")) == 2);
             });
             Assert.StartsWith("Versão: 9.0.0\n\nCorreções", ui.Mensagens[0]);
