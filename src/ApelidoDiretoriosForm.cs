@@ -264,11 +264,11 @@ namespace EDIAgente
             {
                 // With the box ticked at least one folder is required; unticked, whatever text is
                 // present is saved as is.
-                bool temPelOMenos = !string.IsNullOrWhiteSpace(txtRemessa.Text) ||
+                bool temPeloMenos = !string.IsNullOrWhiteSpace(txtRemessa.Text) ||
                                    !string.IsNullOrWhiteSpace(txtRetorno.Text) ||
                                    !string.IsNullOrWhiteSpace(txtBackup.Text);
 
-                if (!temPelOMenos)
+                if (!temPeloMenos)
                 {
                     MessageBox.Show("Se deseja usar diretórios personalizados, configure pelo menos um diretório.\n\nOu desmarque a opção para usar os diretórios padrão.",
                         "Validação", MessageBoxButtons.OK, MessageBoxIcon.Warning);

@@ -30,7 +30,7 @@ namespace EDIAgente
         private RichTextBox logTextBox;
         private ProgressBar progress;
         private Label lblVersion;
-        private Label lblApplet;
+        private Label lblIntegradora;
         private Panel progressPanel;
         private SistemaManager sistemaManager;
         private string currentCommand;
@@ -1282,7 +1282,7 @@ namespace EDIAgente
             progressPanel.Controls.Add(progress);
             this.Controls.Add(progressPanel);
             
-            lblApplet = new Label
+            lblIntegradora = new Label
             {
                 Text = "Integradora Exemplo | Integrador Autorizado",
                 Font = new System.Drawing.Font("Segoe UI", 8f, System.Drawing.FontStyle.Regular),
@@ -1291,7 +1291,7 @@ namespace EDIAgente
                 Location = new Point(10, 12),
                 Anchor = AnchorStyles.Bottom | AnchorStyles.Left
             };
-            progressPanel.Controls.Add(lblApplet);
+            progressPanel.Controls.Add(lblIntegradora);
             
             lblAmbiente = new Label
             {
