@@ -236,7 +236,7 @@ namespace EDIAgente
 
             // The HUB flag is recomputed from the parsed folders, matching the constructor that
             // takes directories.
-            var apelidoConfig = new ApelidoConfig
+            return new ApelidoConfig
             {
                 Apelido = apelido,
                 NomeAmigavel = nomeAmigavel,
@@ -250,8 +250,6 @@ namespace EDIAgente
                                                !string.IsNullOrWhiteSpace(retornoDir) ||
                                                !string.IsNullOrWhiteSpace(backupDir)
             };
-
-            return apelidoConfig;
         }
 
         /// <summary>

@@ -101,7 +101,7 @@ namespace EDIAgente
             // Placeholders are replaced in this order on the result of the previous step, so a
             // value that itself contains "{{...}}" text could be expanded by a later step. SIS,
             // APL and EXT are upper-cased; CXA and ORIGINAL keep their case.
-            string novoNome = formato
+            return formato
                 .Replace("{{SIS}}", codigoSistema.ToUpper())
                 .Replace("{{APL}}", codigoApelido.ToUpper())
                 .Replace("{{CXA}}", codigoCxa)
@@ -110,8 +110,6 @@ namespace EDIAgente
                 .Replace("{{HORA}}", hora)
                 .Replace("{{ORIGINAL}}", nomeOriginal)
                 .Replace("{{EXT}}", extensao.ToUpper());
-
-            return novoNome;
         }
 
         public string RenomearArquivoRemessa(string arquivoOriginal, string formato, string codigoSistema, string codigoApelido, string codigoCxa, Action<string, Color> logAction = null)

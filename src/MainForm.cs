@@ -1067,8 +1067,7 @@ namespace EDIAgente
 
         private void InitializeComponents()
         {
-            string titulo = modoDesenvolvimento ? $"EDI Agente - {versaoAplicacao} [DEV]" : $"EDI Agente - {versaoAplicacao}";
-            this.Text = titulo;
+            this.Text = modoDesenvolvimento ? $"EDI Agente - {versaoAplicacao} [DEV]" : $"EDI Agente - {versaoAplicacao}";
             this.Size = new Size(900, 600);
             this.StartPosition = FormStartPosition.CenterScreen;
             this.MinimumSize = new Size(700, 500);
@@ -1098,20 +1097,19 @@ namespace EDIAgente
                 Log($"  EDI: {sistemaManager.EdiDir}");
             });
             
-            ToolStripMenuItem menuEdiWebIntegracao = new ToolStripMenuItem("EDIWeb");
-            menuEdiWeb = menuEdiWebIntegracao;
+            menuEdiWeb = new ToolStripMenuItem("EDIWeb");
             
             menuEdiWebPortal = new ToolStripMenuItem("Portal EDIWeb", null, async (s, ev) => await AbrirEdiWebPortal());
             menuEdiWebRemessas = new ToolStripMenuItem("Remessas", null, async (s, ev) => await AbrirEdiWebRemessas());
             menuEdiWebRetornos = new ToolStripMenuItem("Retornos", null, async (s, ev) => await AbrirEdiWebRetornos());
             menuEdiWebSincronizar = new ToolStripMenuItem("Sincronizar Arquivos", null, async (s, ev) => await SincronizarArquivosOffline());
             
-            menuEdiWebIntegracao.DropDownItems.Add(menuEdiWebPortal);
-            menuEdiWebIntegracao.DropDownItems.Add(new ToolStripSeparator());
-            menuEdiWebIntegracao.DropDownItems.Add(menuEdiWebRemessas);
-            menuEdiWebIntegracao.DropDownItems.Add(menuEdiWebRetornos);
-            menuEdiWebIntegracao.DropDownItems.Add(new ToolStripSeparator());
-            menuEdiWebIntegracao.DropDownItems.Add(menuEdiWebSincronizar);
+            menuEdiWeb.DropDownItems.Add(menuEdiWebPortal);
+            menuEdiWeb.DropDownItems.Add(new ToolStripSeparator());
+            menuEdiWeb.DropDownItems.Add(menuEdiWebRemessas);
+            menuEdiWeb.DropDownItems.Add(menuEdiWebRetornos);
+            menuEdiWeb.DropDownItems.Add(new ToolStripSeparator());
+            menuEdiWeb.DropDownItems.Add(menuEdiWebSincronizar);
 
             ToolStripMenuItem menuSobre = new ToolStripMenuItem("Sobre");
             menuSobre.DropDownItems.Add("Suporte", null, (s, ev) => Log("Contato: suporte@ediweb.example"));
@@ -1120,7 +1118,7 @@ namespace EDIAgente
                 "Sobre", MessageBoxButtons.OK, MessageBoxIcon.Information));
 
             menuStrip.Items.AddRange(new ToolStripItem[] {
-                menuTrocar, menuConfig, menuEdiWebIntegracao, menuSobre
+                menuTrocar, menuConfig, menuEdiWeb, menuSobre
             });
 
             this.MainMenuStrip = menuStrip;
@@ -2263,8 +2261,7 @@ namespace EDIAgente
                     // One task a file, so each file is read now, before the EDI client removes it.
                     foreach (var arquivo in arquivosParaEnviar)
                     {
-                        var task = UploadArquivosEdiWebAsync(new List<string> { arquivo }, "outbound", sistema.Nome);
-                        pendingUploads.Add(task);
+                        pendingUploads.Add(UploadArquivosEdiWebAsync(new List<string> { arquivo }, "outbound", sistema.Nome));
                     }
                 }
             }
@@ -2470,8 +2467,7 @@ namespace EDIAgente
                     {
                         AppendLog("\r\n", Color.Black);
                         AppendLog("── Renomeação automática ───────────────────────────────\r\n", Color.DarkCyan);
-                        var renamedFiles = fileRenamer.RenameFiles(new List<string>(newReceivedFiles), AppendLog);
-                        newReceivedFiles = renamedFiles;
+                        newReceivedFiles = fileRenamer.RenameFiles(new List<string>(newReceivedFiles), AppendLog);
                     }
                     
                     if (newReceivedFiles.Count > 0 && syncInbound && ediwebEnabled)
@@ -2495,8 +2491,7 @@ namespace EDIAgente
                         
                         foreach (var kvp in filesBySystem)
                         {
-                            var task = UploadArquivosEdiWebAsync(kvp.Value, "inbound", kvp.Key);
-                            pendingUploads.Add(task);
+                            pendingUploads.Add(UploadArquivosEdiWebAsync(kvp.Value, "inbound", kvp.Key));
                         }
                     }
                 }
@@ -2886,8 +2881,7 @@ namespace EDIAgente
                     sistemaManager.LoadConfig();
                     sistemaManager.LoadApelidos();
                     CarregarOpcoes();
-                    string titulo = modoDesenvolvimento ? $"EDI Agente - {versaoAplicacao} [DEV]" : $"EDI Agente - {versaoAplicacao}";
-                    this.Text = titulo;
+                    this.Text = modoDesenvolvimento ? $"EDI Agente - {versaoAplicacao} [DEV]" : $"EDI Agente - {versaoAplicacao}";
                     AplicarModoOperacao(true);
                     Log("   Configurações atualizadas.");
                     Log($"   Sistemas ativos: {sistemaManager.GetQuantidadeSistemasAtivos()} ({sistemaManager.GetNomesSistemasAtivos()})");
@@ -3132,9 +3126,7 @@ namespace EDIAgente
         {
             if (sistemaManager == null) return;
             
-            string modo = sistemaManager.ModoOperacao;
-            
-            switch (modo)
+            switch (sistemaManager.ModoOperacao)
             {
                 case "enviar":
                     btnEnviarReceber.Enabled = false;

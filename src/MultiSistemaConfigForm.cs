@@ -880,8 +880,7 @@ namespace EDIAgente
                         sistema.PreencherDiretoriosPadrao();
                     }
 
-                    bool temHubNoSistema = apelidos.Any(a => a.Sistema == sistema.Nome && a.UsarDiretoriosPersonalizados);
-                    sistema.HubHabilitado = temHubNoSistema;
+                    sistema.HubHabilitado = apelidos.Any(a => a.Sistema == sistema.Nome && a.UsarDiretoriosPersonalizados);
                 }
 
                 // Runs only after the loop above has cleared every Apelidos list, so each alias is
