@@ -921,8 +921,8 @@ namespace EDIAgente
             AppendLog("   ─────────────────────────────────────────────────────\r\n", Color.DarkGray);
             string resultadoTexto = resultado.Erros.Count > 0 ? "COM ERROS" : 
                                     (totalArquivos > 0 ? "SUCESSO" : "SEM TRANSFERÊNCIAS");
-            AppendLog($"   Resultado        ", Color.Black);
-            AppendLog($"{status.PadRight(10)}", statusColor);
+            AppendLog("   Resultado        ", Color.Black);
+            AppendLog(status.PadRight(10), statusColor);
             AppendLog($"{resultadoTexto} (código: {resultado.CodigoFinalizacao})\r\n", statusColor);
             AppendLog("\r\n", Color.Black);
             
@@ -1627,12 +1627,12 @@ namespace EDIAgente
                 }
                 
                 Log("\r\n═══════════════════════════════════════");
-                Log($"SINCRONIZAÇÃO CONCLUÍDA");
+                Log("SINCRONIZAÇÃO CONCLUÍDA");
                 Log($"  Enviados: {sucesso}");
                 if (falha > 0) Log($"  Falhas: {falha}");
                 Log("═══════════════════════════════════════\r\n");
                 
-                MessageBox.Show($"Sincronização concluída!\n\n" +
+                MessageBox.Show("Sincronização concluída!\n\n" +
                     $"Enviados: {sucesso}\n" +
                     $"Falhas: {falha}",
                     "Sincronização", 
@@ -1865,7 +1865,7 @@ namespace EDIAgente
         {
             try
             {
-                System.Diagnostics.Debug.WriteLine($"=== UploadArquivosEdiWebAsync INÍCIO ===");
+                System.Diagnostics.Debug.WriteLine("=== UploadArquivosEdiWebAsync INÍCIO ===");
                 System.Diagnostics.Debug.WriteLine($"tipo={tipo}, sistema={sistema}, arquivos={arquivos.Count}");
                 
                 if (!ediwebEnabled)
@@ -3039,7 +3039,7 @@ namespace EDIAgente
                     await client.DownloadFileTaskAsync(downloadUrl, newExePath);
                 }
                 
-                AppendLog($"✓ Download concluído! Aplicando atualização...\r\n", Color.Green);
+                AppendLog("✓ Download concluído! Aplicando atualização...\r\n", Color.Green);
                 
                 string batContent = $@"@echo off
                                     echo Aguardando fechamento...
