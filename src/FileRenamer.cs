@@ -341,7 +341,7 @@ namespace EDIAgente
 
         private string RenomearArquivo(string filePath, string fileName, string[] parts, int partIndex, ApelidoConfig apelido, string directory, string extension, Action<string, Color> logAction)
         {
-            // This writes into the caller's parts array; parteIndex must be the index where the
+            // This writes into the caller's parts array; partIndex must be the index where the
             // alias was found, so only that segment changes. Example: "R.ABC.TXT" with
             // NomeAmigavel "Loja" becomes "R.Loja.TXT".
             parts[partIndex] = apelido.NomeAmigavel;
@@ -440,10 +440,10 @@ namespace EDIAgente
         }
 
         /// <summary>
-        /// Appends _1, _2, ... before the extension until the name is free. Example: "a.txt" taken,
-        /// "a_1.txt" taken, so it returns "a_1.txt"? no: it returns "a_2.txt". The base name comes
-        /// from Path.GetFileNameWithoutExtension, but the extension argument is what is appended,
-        /// so callers must pass the file's own extension.
+        /// Appends _1, _2, ... before the extension until the name is free. Example: with "a.txt"
+        /// and "a_1.txt" taken, it returns "a_2.txt". The base name comes from
+        /// Path.GetFileNameWithoutExtension, but the extension argument is what is appended, so
+        /// callers must pass the file's own extension.
         /// </summary>
         private string GetUniqueFilePath(string directory, string fileName, string extension)
         {

@@ -631,7 +631,7 @@ namespace EDIAgente
         private void DgvApelidos_CellValueChanged(object sender, DataGridViewCellEventArgs e)
         {
             // A system change refreshes the label at once. Together with the immediate commit
-            // above, this keeps the label in step with the combo box.
+            // below, this keeps the label in step with the combo box.
             if (e.RowIndex < 0) return;
 
             if (e.ColumnIndex == dgvApelidos.Columns["Sistema"].Index)
